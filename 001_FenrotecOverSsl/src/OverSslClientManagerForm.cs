@@ -380,7 +380,7 @@ namespace Fenrotec.OverSsl
         ',',
         '+',
         '-'};
-			this.tagName.AntiAllows = false;
+			this.tagName.AntiAllows = true;
 			this.tagName.Dock = System.Windows.Forms.DockStyle.Top;
 			this.tagName.Label = "タグ名(&T)：";
 			this.tagName.Location = new System.Drawing.Point(3, 3);

@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Forms;
+
+namespace Fenrotec.OverSsl {
+	static class Program {
+		/// <summary>
+		/// アプリケーションのメイン エントリ ポイントです。
+		/// </summary>
+		[STAThread]
+		static void Main() {
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(false);
+			Application.Run(new OverSslClientManagerForm());
+		}
+	}
+}
