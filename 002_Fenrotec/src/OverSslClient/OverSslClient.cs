@@ -159,6 +159,7 @@ namespace Fenrotec.OverSslClient
                         // The constructor binds and starts listening, so a bind or DNS failure
                         // throws here and only this rule is skipped and logged.
                         PortRedirector pr = new PortRedirector(pcd);
+                        pr.GetMessage += new EventHandler<PortRedirector.MessageEventArgs>(this.GetMessage);
                         prlist.Add(pr);
                     }
                     catch (Exception ex)
