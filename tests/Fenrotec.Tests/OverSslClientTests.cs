@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -107,30 +106,6 @@ namespace Fenrotec.Tests
                 s.Runner.Invoke("OnStop");
                 Assert.Equal(0, s.Runner.Listeners);
                 Assert.False(Net.Accepts(port));
-            }
-        }
-
-        [Fact]
-        public void Installer_RegistersAndStartsThenStopsAndUnregisters()
-        {
-            EventLogFolder log = new EventLogFolder();
-            Fenrotec.OverSslClient.Installer installer = new Fenrotec.OverSslClient.Installer();
-            using (Registration registration = new Registration(installer, "OverSslClient.exe"))
-            {
-                Assert.Equal(typeof(OlderService).Assembly.Location, File.ReadAllText(Registration.File));
-                installer.Commit(new Hashtable());
-                Assert.NotNull(log.Wait("期限切れです。"));
-
-                Process running = registration.FakeRunning();
-                installer.Uninstall(new Hashtable());
-                Assert.True(running.WaitForExit(5000));
-                Assert.False(File.Exists(Registration.File));
-
-                installer.Install(new Hashtable());
-                running = registration.FakeRunning();
-                installer.Rollback(new Hashtable());
-                Assert.True(running.WaitForExit(5000));
-                Assert.False(File.Exists(Registration.File));
             }
         }
 

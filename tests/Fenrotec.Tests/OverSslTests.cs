@@ -1,3 +1,5 @@
+extern alias InstallBase;
+
 using System;
 using System.Collections;
 using System.Diagnostics;
@@ -12,7 +14,7 @@ using CurrentService = Fenrotec.OverSsl.OverSslClient;
 
 namespace Fenrotec.Tests
 {
-    public class ServiceStartTests
+    public class BothServicesTests
     {
         [Theory]
         [InlineData("OverSsl.exe")]
@@ -24,6 +26,34 @@ namespace Fenrotec.Tests
 
             Assert.Equal(1, Net.Run("mono-service", "--no-daemon -l:" + Path.Combine(log.Folder, "lock") + " " + path));
             Assert.Contains("期限切れです。", log.Entries.Single());
+        }
+
+        // Plays InstallUtil's part: Mono's installutil never calls Uninstall.
+        [Theory]
+        [InlineData(typeof(Fenrotec.OverSsl.Installer), "OverSsl.exe")]
+        [InlineData(typeof(Fenrotec.OverSslClient.Installer), "OverSslClient.exe")]
+        public void Installer_RegistersAndStartsThenStopsAndUnregisters(Type type, string exe)
+        {
+            EventLogFolder log = new EventLogFolder();
+            InstallBase::System.Configuration.Install.Installer installer = (InstallBase::System.Configuration.Install.Installer)Activator.CreateInstance(type);
+            using (Registration registration = new Registration(installer, exe))
+            {
+                Assert.Equal(type.Assembly.Location, File.ReadAllText(Registration.File));
+                // Commit starts the service under mono-service, where its OnStart refuses today.
+                installer.Commit(new Hashtable());
+                Assert.NotNull(log.Wait("期限切れです。"));
+
+                Process running = registration.FakeRunning();
+                installer.Uninstall(new Hashtable());
+                Assert.True(running.WaitForExit(5000));
+                Assert.False(File.Exists(Registration.File));
+
+                installer.Install(new Hashtable());
+                running = registration.FakeRunning();
+                installer.Rollback(new Hashtable());
+                Assert.True(running.WaitForExit(5000));
+                Assert.False(File.Exists(Registration.File));
+            }
         }
     }
 
@@ -147,31 +177,6 @@ namespace Fenrotec.Tests
 
                 Assert.Equal(0, s.Runner.Listeners);
                 Assert.False(Net.Accepts(port));
-            }
-        }
-
-        [Fact]
-        public void Installer_RegistersAndStartsThenStopsAndUnregisters()
-        {
-            EventLogFolder log = new EventLogFolder();
-            Fenrotec.OverSsl.Installer installer = new Fenrotec.OverSsl.Installer();
-            using (Registration registration = new Registration(installer, "OverSsl.exe"))
-            {
-                Assert.Equal(typeof(CurrentService).Assembly.Location, File.ReadAllText(Registration.File));
-                // Commit starts the service under mono-service, where its OnStart refuses today.
-                installer.Commit(new Hashtable());
-                Assert.NotNull(log.Wait("期限切れです。"));
-
-                Process running = registration.FakeRunning();
-                installer.Uninstall(new Hashtable());
-                Assert.True(running.WaitForExit(5000));
-                Assert.False(File.Exists(Registration.File));
-
-                installer.Install(new Hashtable());
-                running = registration.FakeRunning();
-                installer.Rollback(new Hashtable());
-                Assert.True(running.WaitForExit(5000));
-                Assert.False(File.Exists(Registration.File));
             }
         }
 
