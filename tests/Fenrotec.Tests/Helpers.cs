@@ -124,7 +124,7 @@ namespace Fenrotec.Tests
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            int port = l.Port();
             l.Stop();
             return port;
         }
@@ -242,10 +242,7 @@ namespace Fenrotec.Tests
             }
         }
     }
-}
 
-namespace Fenrotec.Tests
-{
     /// <summary>Registers OverSslClient (both versions share the name) for the stand-in, and cleans up after.</summary>
     sealed class Registration : IDisposable
     {
