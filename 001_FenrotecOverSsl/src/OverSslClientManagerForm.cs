@@ -510,10 +510,20 @@ namespace Fenrotec.OverSsl
 		private void ServiceMenuItem_DropDownOpening(object sender, EventArgs e)
 		{
 			// Status is cached by the controller, so it is refreshed before deciding which items
-			// to enable.
-			serviceController.Refresh();
-			StartMenuItem.Enabled = serviceController.Status == ServiceControllerStatus.Stopped;
-			StopMenuItem.Enabled = serviceController.Status == ServiceControllerStatus.Running;
+			// to enable. A service that is not installed throws here, and then neither item is
+			// enabled.
+			try
+			{
+				serviceController.Refresh();
+				StartMenuItem.Enabled = serviceController.Status == ServiceControllerStatus.Stopped;
+				StopMenuItem.Enabled = serviceController.Status == ServiceControllerStatus.Running;
+			}
+			catch
+			{
+				StartMenuItem.Enabled = false;
+				StopMenuItem.Enabled = false;
+				statusLabel.Text = "サービス状態取得時に例外が発生しました。";
+			}
 		}
 
 		private void EditMenuItem_DropDownOpening(object sender, EventArgs e)

@@ -265,30 +265,39 @@ namespace Fenrotec.Tests
         public void ServiceMenu_EnablesByStatusAndStartsOrStopsThroughTheController()
         {
             EventLogFolder log = new EventLogFolder();
-            using (Registration registration = new Registration(new Fenrotec.OverSsl.Installer(), "OverSsl.exe"))
             using (Form form = Open())
             {
                 ToolStripMenuItem menu = Get<ToolStripMenuItem>(form, "ServiceMenuItem");
                 ToolStripMenuItem start = Get<ToolStripMenuItem>(form, "StartMenuItem"), stop = Get<ToolStripMenuItem>(form, "StopMenuItem");
                 ToolStripStatusLabel status = Get<ToolStripStatusLabel>(form, "statusLabel");
-                Open(menu);
-                Assert.True(start.Enabled);
-                Assert.False(stop.Enabled);
-                start.PerformClick();
-                Assert.NotNull(log.Wait("期限切れです。"));
-                Assert.True(Net.Until(() => !File.Exists("/tmp/OverSsl.exe.lock")));
 
-                // The status read as the menu opened is stale by the click: the failed start shows in the status bar.
-                Open(menu);
-                Process running = registration.FakeRunning();
-                start.PerformClick();
-                Assert.Equal("サービス開始時に例外が発生しました。", status.Text);
-
+                // Not installed: the menu opens with neither item enabled, and the status bar says why.
                 Open(menu);
                 Assert.False(start.Enabled);
-                Assert.True(stop.Enabled);
-                stop.PerformClick();
-                Assert.True(running.WaitForExit(5000));
+                Assert.False(stop.Enabled);
+                Assert.Equal("サービス状態取得時に例外が発生しました。", status.Text);
+
+                using (Registration registration = new Registration(new Fenrotec.OverSsl.Installer(), "OverSsl.exe"))
+                {
+                    Open(menu);
+                    Assert.True(start.Enabled);
+                    Assert.False(stop.Enabled);
+                    start.PerformClick();
+                    Assert.NotNull(log.Wait("期限切れです。"));
+                    Assert.True(Net.Until(() => !File.Exists("/tmp/OverSsl.exe.lock")));
+
+                    // The status read as the menu opened is stale by the click: the failed start shows in the status bar.
+                    Open(menu);
+                    Process running = registration.FakeRunning();
+                    start.PerformClick();
+                    Assert.Equal("サービス開始時に例外が発生しました。", status.Text);
+
+                    Open(menu);
+                    Assert.False(start.Enabled);
+                    Assert.True(stop.Enabled);
+                    stop.PerformClick();
+                    Assert.True(running.WaitForExit(5000));
+                }
             }
         }
     }
