@@ -72,6 +72,8 @@ namespace Fenrotec.Tests
             int good = Net.FreePort();
             string[][] rules =
             {
+                // An unresolvable host name is reported for its rule alone; the rules after it still load.
+                new[] { Rule("+nohost", 1, "no-such-host.invalid", "", 9, "off"), "はリモートIPアドレスまたはリモートホスト名に誤りがあります。" },
                 new[] { Rule("+good", good, "", "127.0.0.1", 9, "off"), "のインスタンス化を完了しました。" },
                 new[] { Rule("-off", Net.FreePort(), "", "127.0.0.1", 9, "off"), "は無効な設定です。" },
                 new[] { "+short, LI=127.0.0.1, LP=1", "は誤った設定です。" },
@@ -80,19 +82,16 @@ namespace Fenrotec.Tests
                 new[] { Rule("+bigport", 70000, "", "127.0.0.1", 9, "off"), "はローカルポート番号に誤りがあります。" },
                 new[] { Rule("+bigremote", 1, "", "127.0.0.1", 70000, "off"), "はリモートポート番号に誤りがあります。" },
                 new[] { Rule("+taken", taken.Port(), "", "127.0.0.1", 9, "off"), "のインスタンス化に失敗しました。" },
-                // An unresolvable host name ends the loop with the exception.
-                new[] { Rule("+nohost", 1, "no-such-host.invalid", "", 9, "off"), "設定読み込み時に例外が発生しました。" },
             };
 
             using (ServiceDomain s = new ServiceDomain(typeof(CurrentService), rules.Select(r => r[0]).ToArray()))
             {
                 string entry = s.Log.Entries.Single();
                 Assert.Contains("設定を読み込みました。", entry);
-                foreach (string[] r in rules.Take(rules.Length - 1))
+                foreach (string[] r in rules)
                 {
                     Assert.Contains("\"" + r[0] + "\" " + r[1], entry);
                 }
-                Assert.Contains(rules.Last()[1], entry);
                 Assert.Equal(1, s.Runner.Listeners);
                 Assert.True(Net.Accepts(good));
             }

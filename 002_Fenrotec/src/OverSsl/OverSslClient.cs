@@ -249,12 +249,20 @@ namespace Fenrotec.OverSsl
 
                                 // A literal RI address takes precedence. RH is resolved by DNS
                                 // only when RI is empty or not an address, and the first returned
-                                // address is used.
+                                // address is used. A name that does not resolve leaves ra null, so
+                                // only this rule is reported.
                                 if (ra == null && md.Success && !string.IsNullOrEmpty(md.Groups[1].Value))
                                 {
                                     // IPアドレスが取得できなかった場合はドメイン名を参照する
-                                    IPAddress[] ras = Dns.GetHostAddresses(md.Groups[1].Value);
-                                    ra = ras.Length > 0 ? ras[0] : null;
+                                    try
+                                    {
+                                        IPAddress[] ras = Dns.GetHostAddresses(md.Groups[1].Value);
+                                        ra = ras.Length > 0 ? ras[0] : null;
+                                    }
+                                    catch
+                                    {
+                                        // 解決できなければ下でエラーとする
+                                    }
                                 }
 
                                 if (ra == null)
