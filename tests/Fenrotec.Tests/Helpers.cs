@@ -186,6 +186,17 @@ namespace Fenrotec.Tests
             return Server(s => s.CopyTo(s));
         }
 
+        /// <summary>Reads the request to its end, then answers "late" after more than a second.</summary>
+        internal static TcpListener LateReplyServer()
+        {
+            return Server(s =>
+            {
+                s.CopyTo(Stream.Null);
+                Thread.Sleep(1500);
+                s.Write(Encoding.ASCII.GetBytes("late"), 0, 4);
+            });
+        }
+
         /// <summary>Whether a connection to the loopback port is accepted.</summary>
         internal static bool Accepts(int port)
         {

@@ -42,14 +42,18 @@ namespace Fenrotec.Tests
         [Fact]
         public void PlainRule_ForwardsEachConnectionBothWays()
         {
-            TcpListener echo = Net.EchoServer();
-            int port = Net.FreePort();
-            using (new ServiceDomain(typeof(OlderService), Rule("+plain", "127.0.0.1:" + port, "localhost:" + echo.Port(), "N")))
+            TcpListener echo = Net.EchoServer(), late = Net.LateReplyServer();
+            int port = Net.FreePort(), toLate = Net.FreePort();
+            using (new ServiceDomain(typeof(OlderService), Rule("+plain", "127.0.0.1:" + port, "localhost:" + echo.Port(), "N"),
+                Rule("+late", "127.0.0.1:" + toLate, "localhost:" + late.Port(), "N")))
             {
                 Assert.Equal("one", Net.RoundTrip(port, "one"));
                 Assert.Equal("two", Net.RoundTrip(port, "two"));
+                // The client's half-close reaches the remote, and its later reply still comes back.
+                Assert.Equal("late", Net.RoundTrip(toLate, "request"));
             }
             echo.Stop();
+            late.Stop();
         }
 
         [Fact]

@@ -195,11 +195,16 @@ namespace Fenrotec.Tests
             ManualResetEvent remoteEnded = new ManualResetEvent(false);
             TcpListener closing = Net.Server(st => { });
             TcpListener reading = Net.Server(st => { st.CopyTo(Stream.Null); remoteEnded.Set(); });
-            int toClosing = Net.FreePort(), toReading = Net.FreePort();
+            TcpListener late = Net.LateReplyServer();
+            int toClosing = Net.FreePort(), toReading = Net.FreePort(), toLate = Net.FreePort();
             using (new ServiceDomain(typeof(CurrentService),
                 Rule("+closing", toClosing, "", "127.0.0.1", closing.Port(), "off"),
-                Rule("+reading", toReading, "", "127.0.0.1", reading.Port(), "off")))
+                Rule("+reading", toReading, "", "127.0.0.1", reading.Port(), "off"),
+                Rule("+late", toLate, "", "127.0.0.1", late.Port(), "off")))
             {
+                // The client's half-close reaches the remote, and its later reply still comes back.
+                Assert.Equal("late", Net.RoundTrip(toLate, "request"));
+
                 using (TcpClient c = new TcpClient("127.0.0.1", toClosing))
                 {
                     c.ReceiveTimeout = 10000;
@@ -211,6 +216,7 @@ namespace Fenrotec.Tests
             }
             closing.Stop();
             reading.Stop();
+            late.Stop();
         }
     }
 }

@@ -195,21 +195,35 @@ namespace Fenrotec.OverSsl
                                 myRedir.EventMessage("SslStream Created");
                             }
 
-                            using (AutoResetEvent autoEvent = new AutoResetEvent(false))
+                            using (AutoResetEvent autoEvent = new AutoResetEvent(false), autoEvent2 = new AutoResetEvent(false))
                             {
-                                // Each direction pumps on its own. Both share one event, so the
-                                // first direction to reach EOF or an error wakes this thread.
+                                // Each direction pumps on its own and signals its own event at
+                                // EOF or an error.
                                 AsyncReadWriteData ardata1 = new AsyncReadWriteData(streamA, streamB, autoEvent);
-                                AsyncReadWriteData ardata2 = new AsyncReadWriteData(streamB, streamA, autoEvent);
+                                AsyncReadWriteData ardata2 = new AsyncReadWriteData(streamB, streamA, autoEvent2);
 
                                 myRedir.EventMessage("AsyncReadWriteData Created");
 
-                                autoEvent.WaitOne();
+                                int ended = WaitHandle.WaitAny(new WaitHandle[] { autoEvent, autoEvent2 });
 
                                 myRedir.EventMessage("autoEvent Signaled");
 
-                                // The wait gives the other direction about a second to deliver
-                                // data still in flight before the streams are closed.
+                                // The first direction's end is passed on as a half-close of the
+                                // socket it wrote to, and the other direction runs to its own end,
+                                // so a reply that comes later is still delivered.
+                                try
+                                {
+                                    (ended == 0 ? clientB : clientA).Client.Shutdown(SocketShutdown.Send);
+                                }
+                                catch
+                                {
+                                    // 無視
+                                }
+
+                                (ended == 0 ? autoEvent2 : autoEvent).WaitOne();
+
+                                // Both directions have ended here. The streams are closed a second
+                                // later.
                                 Thread.Sleep(1000);
 
                                 try
@@ -268,7 +282,7 @@ namespace Fenrotec.OverSsl
 
     /// <summary>
     /// Copies readStream into writeStream in 8192-byte chunks until EOF or an error, then signals
-    /// the shared event.
+    /// its event.
     /// </summary>
     class AsyncReadWriteData
     {

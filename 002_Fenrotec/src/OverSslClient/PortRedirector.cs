@@ -8,7 +8,7 @@ namespace Fenrotec.OverSslClient
 {
     /// <summary>
     /// Listens on the catch port. For each accepted client it opens a connection to the target and
-    /// copies bytes both ways until either side ends.
+    /// copies bytes both ways until both sides end.
     /// </summary>
     class PortRedirector
     {
@@ -141,23 +141,25 @@ namespace Fenrotec.OverSslClient
                                 instance.EventMessage("SslStream Created");
                             }
 
-                            // Both directions share this event, so the first direction to end
-                            // finishes the whole session.
-                            using (AutoResetEvent autoEvent = new AutoResetEvent(false))
+                            // Each direction signals its own event when it ends. The first end is
+                            // passed on as a half-close of the socket that direction wrote to,
+                            // and the other direction runs to its own end.
+                            using (AutoResetEvent autoEvent = new AutoResetEvent(false), autoEvent2 = new AutoResetEvent(false))
                             {
                                 AsyncReadWriteData r2l = new AsyncReadWriteData(remoteStream, localStream, autoEvent);
-                                AsyncReadWriteData l2r = new AsyncReadWriteData(localStream, remoteStream, autoEvent);
+                                AsyncReadWriteData l2r = new AsyncReadWriteData(localStream, remoteStream, autoEvent2);
 
                                 instance.EventMessage("AsyncReadWriteData Created");
-                                autoEvent.WaitOne();
+                                int ended = WaitHandle.WaitAny(new WaitHandle[] { autoEvent, autoEvent2 });
                                 instance.EventMessage("autoEvent Signaled");
-                                // Gives the other direction one second to write out pending data
-                                // before the streams close.
+                                try { (ended == 0 ? targetTcpClient : tcpClient).Client.Shutdown(SocketShutdown.Send); }
+                                catch { }
+                                (ended == 0 ? autoEvent2 : autoEvent).WaitOne();
+                                // Both directions have ended here. The streams are closed a second
+                                // later.
                                 Thread.Sleep(1000);
                             }
 
-                            // Closing both streams ends the read still pending in the other
-                            // direction, whose callback then takes its catch path.
                             try { localStream.Close(); }
                             catch { }
 
@@ -223,7 +225,7 @@ namespace Fenrotec.OverSslClient
             }
             catch
             {
-                // A read or write error also ends the session. Set is guarded because the event
+                // A read or write error also ends this direction. Set is guarded because the event
                 // may already be disposed.
                 try { instance.writeStream.Flush(); }
                 catch { }
