@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Fenrotec.OverSslClient;
 using Xunit;
 using OlderService = Fenrotec.OverSslClient.OverSslClient;
@@ -107,7 +108,12 @@ namespace Fenrotec.Tests
                 Assert.NotNull(s.Log.Wait("時間切れです。停止します。"));
                 Assert.True(running.WaitForExit(5000));
 
+                // A reload still running as the service stops leaves no listener behind.
+                Thread reload = new Thread(() => s.Runner.Invoke("configFileWatcher_Changed", null, null));
+                reload.Start();
+                Thread.Sleep(300);
                 s.Runner.Invoke("OnStop");
+                reload.Join();
                 Assert.Equal(0, s.Runner.Listeners);
                 Assert.False(Net.Accepts(port));
             }

@@ -145,7 +145,16 @@ namespace Fenrotec.Tests
                 string watched = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portlist.config");
                 File.WriteAllText(watched, File.ReadAllText(watched));
 
-                Assert.True(Net.Until(() => s.Log.Entries.Count(e => e.Contains("設定を読み込みました。")) >= 2));
+                Func<int> loads = () => s.Log.Entries.Count(e => e.Contains("設定を読み込みました。"));
+                Assert.True(Net.Until(() => loads() >= 2));
+                // One write raises more than one change, and their reloads run in turn: wait for the last.
+                int seen;
+                do
+                {
+                    seen = loads();
+                    Thread.Sleep(2000);
+                }
+                while (loads() != seen);
                 Assert.Equal(1, s.Runner.Listeners);
                 Assert.Equal("again", Net.RoundTrip(port, "again"));
             }

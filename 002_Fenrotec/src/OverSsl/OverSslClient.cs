@@ -9,6 +9,7 @@ using System.Threading;
 using System.IO;
 using System.Configuration;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Fenrotec.OverSsl
 {
@@ -86,8 +87,10 @@ namespace Fenrotec.OverSsl
 
         /// <summary>
         /// Stops every listener and empties prlist. A failure to stop one listener does not keep
-        /// the others from stopping.
+        /// the others from stopping. It and LoadConfig run one thread at a time, so concurrent
+        /// reloads and OnStop never change prlist together.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void listClear()
         {
             if (this.prlist.Count > 0)
@@ -138,6 +141,7 @@ namespace Fenrotec.OverSsl
         /// Builds one PortRedirector per valid appSettings value. Each rejected value adds a line
         /// to error instead of stopping the loop, and both lists go to the event log at the end.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void LoadConfig()
         {
             if (!this.active)

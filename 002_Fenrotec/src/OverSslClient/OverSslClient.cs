@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.Security.Permissions;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace Fenrotec.OverSslClient
 {
@@ -91,6 +92,9 @@ namespace Fenrotec.OverSslClient
             this.listClear();
         }
 
+        // listClear and LoadConfig run one thread at a time, so concurrent reloads and OnStop
+        // never change prlist together.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void listClear()
         {
             if (this.prlist.Count > 0)
@@ -130,6 +134,7 @@ namespace Fenrotec.OverSslClient
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void LoadConfig()
         {
             // Does nothing while the service is not running, that is before OnStart or after
