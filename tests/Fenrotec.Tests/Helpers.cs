@@ -108,6 +108,18 @@ namespace Fenrotec.Tests
             Net.Until(() => (entry = this.Entries.FirstOrDefault(e => e.Contains(text))) != null);
             return entry;
         }
+
+        /// <summary>Waits until two seconds pass with no new entry holding the text.</summary>
+        internal void Settle(string text)
+        {
+            int seen;
+            do
+            {
+                seen = this.Entries.Count(e => e.Contains(text));
+                Thread.Sleep(2000);
+            }
+            while (this.Entries.Count(e => e.Contains(text)) != seen);
+        }
     }
 
     /// <summary>Loopback peers for the forwarders: an echo server, a TLS server and a client.</summary>

@@ -90,6 +90,8 @@ namespace Fenrotec.Tests
 
                 // The older version logs no load: the dropped listener's pending accept ends in the exception message.
                 Assert.NotNull(s.Log.Wait("非同期接続要求処理中例外発生"));
+                // One write raises more than one change, and their reloads run in turn: wait for the last.
+                s.Log.Settle("非同期接続要求処理中例外発生");
                 Assert.True(Net.Until(() => Net.Accepts(port)));
                 Assert.Equal(1, s.Runner.Listeners);
                 Assert.True(Net.Accepts(port));

@@ -145,16 +145,9 @@ namespace Fenrotec.Tests
                 string watched = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "portlist.config");
                 File.WriteAllText(watched, File.ReadAllText(watched));
 
-                Func<int> loads = () => s.Log.Entries.Count(e => e.Contains("設定を読み込みました。"));
-                Assert.True(Net.Until(() => loads() >= 2));
+                Assert.True(Net.Until(() => s.Log.Entries.Count(e => e.Contains("設定を読み込みました。")) >= 2));
                 // One write raises more than one change, and their reloads run in turn: wait for the last.
-                int seen;
-                do
-                {
-                    seen = loads();
-                    Thread.Sleep(2000);
-                }
-                while (loads() != seen);
+                s.Log.Settle("設定を読み込みました。");
                 Assert.Equal(1, s.Runner.Listeners);
                 Assert.Equal("again", Net.RoundTrip(port, "again"));
             }
