@@ -29,8 +29,7 @@ namespace Fenrotec.OverSsl
         public OverSslClient()
         {
             InitializeComponent();
-            string loc = Assembly.GetExecutingAssembly().Location;
-            this.configFileWatcher.Path = Path.GetDirectoryName(loc);
+            this.configFileWatcher.Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         }
 
         /// <summary>
@@ -67,7 +66,6 @@ namespace Fenrotec.OverSsl
             // The service is stopped through the service control manager rather than directly, so
             // OnStop runs and clears the listeners.
             this.serviceController.Stop();
-            return;
         }
 
         /// <summary>
@@ -97,16 +95,16 @@ namespace Fenrotec.OverSsl
             {
                 // The loop walks a copy, because removing items from prlist while enumerating it
                 // directly would throw.
-                PortRedirector[] rediarr = this.prlist.ToArray();
+                PortRedirector[] redirectors = this.prlist.ToArray();
 
-                foreach (PortRedirector ri in rediarr)
+                foreach (PortRedirector redirector in redirectors)
                 {
-                    this.prlist.Remove(ri);
+                    this.prlist.Remove(redirector);
                     try
                     {
                         // Stopping the listener ends further accepts. Connections that are already
                         // being forwarded keep their own sockets and are not closed here.
-                        ri.Listener.Stop();
+                        redirector.Listener.Stop();
                     }
                     catch
                     {
@@ -175,37 +173,37 @@ namespace Fenrotec.OverSsl
                     }
 
                     // [2010/04/08]パースを行うための正規表現
-                    Match m = Regex.Match(setting, @"^(\+|\-)(.*?)(,|$)");
+                    Match tagMatch = Regex.Match(setting, @"^(\+|\-)(.*?)(,|$)");
 
                     // [2010/04/08]LIパース(IPアドレス）
-                    Match ma = Regex.Match(setting, @"\sLI=(.+?)(,|$)");
+                    Match liMatch = Regex.Match(setting, @"\sLI=(.+?)(,|$)");
 
                     // [2010/04/08]LMパース(IPバージョン）
-                    Match mb = Regex.Match(setting, @"\sLM=(v4|v6)(,|$)");
+                    Match lmMatch = Regex.Match(setting, @"\sLM=(v4|v6)(,|$)");
 
                     // [2010/04/08]LPパース(ポート番号）
-                    Match mc = Regex.Match(setting, @"\sLP=(\d+?)(,|$)");
+                    Match lpMatch = Regex.Match(setting, @"\sLP=(\d+?)(,|$)");
 
                     // [2010/04/08]RHパース(ホスト名）
-                    Match md = Regex.Match(setting, @"\sRH=(.*?)(,|$)");
+                    Match rhMatch = Regex.Match(setting, @"\sRH=(.*?)(,|$)");
 
                     // [2010/04/08]RIパース(IPアドレス）
-                    Match me = Regex.Match(setting, @"\sRI=(.*?)(,|$)");
+                    Match riMatch = Regex.Match(setting, @"\sRI=(.*?)(,|$)");
 
                     // [2010/04/08]RMパース(IPバージョン）
-                    Match mf = Regex.Match(setting, @"\sRM=(v4|v6)(,|$)");
+                    Match rmMatch = Regex.Match(setting, @"\sRM=(v4|v6)(,|$)");
 
                     // [2010/04/08]RPパース(ポート番号）
-                    Match mg = Regex.Match(setting, @"\sRP=(\d+?)(,|$)");
+                    Match rpMatch = Regex.Match(setting, @"\sRP=(\d+?)(,|$)");
 
                     // [2010/04/29]RSパース(リモートサーバへのSSL接続）
-                    Match mh = Regex.Match(setting, @"\sRS=(on|off)(,|$)");
+                    Match rsMatch = Regex.Match(setting, @"\sRS=(on|off)(,|$)");
 
                     // All nine patterns must match, even for fields that are later unused (LM, RM)
                     // or allowed to be empty (RH, RI).
-                    if (!m.Success || !ma.Success || !mb.Success ||
-                        !mc.Success || !md.Success || !me.Success ||
-                        !mf.Success || !mg.Success || !mh.Success)
+                    if (!tagMatch.Success || !liMatch.Success || !lmMatch.Success ||
+                        !lpMatch.Success || !rhMatch.Success || !riMatch.Success ||
+                        !rmMatch.Success || !rpMatch.Success || !rsMatch.Success)
                     {
                         error += string.Format(
                             "\"{0}\" は誤った設定です。{1}",
@@ -215,11 +213,11 @@ namespace Fenrotec.OverSsl
                     else
                     {
                         // [2010/04/08]有効フラグ
-                        bool flag = m.Success ? m.Groups[1].Value == "+" : false;
+                        bool enabled = tagMatch.Success ? tagMatch.Groups[1].Value == "+" : false;
 
                         // A leading '-' disables a rule. A disabled rule is still written to the
                         // error section of the log.
-                        if (!flag)
+                        if (!enabled)
                         {
                             error += string.Format(
                                 "\"{0}\" は無効な設定です。{1}",
@@ -233,8 +231,8 @@ namespace Fenrotec.OverSsl
                             IPAddress ip_tmp = null;
 
                             // [2010/04/08]その他各値のパース(IPアドレス。未記入だったらnull）
-                            IPAddress la = ma.Success &&
-                                IPAddress.TryParse(ma.Groups[1].Value, out ip_tmp) ?
+                            IPAddress la = liMatch.Success &&
+                                IPAddress.TryParse(liMatch.Groups[1].Value, out ip_tmp) ?
                                 ip_tmp : null;
 
                             if (la == null)
@@ -247,20 +245,20 @@ namespace Fenrotec.OverSsl
                             else
                             {
                                 // [2010/04/08]RIパース(IPアドレス。未記入だったらnull）
-                                IPAddress ra = me.Success &&
-                                    IPAddress.TryParse(me.Groups[1].Value, out ip_tmp) ?
+                                IPAddress ra = riMatch.Success &&
+                                    IPAddress.TryParse(riMatch.Groups[1].Value, out ip_tmp) ?
                                     ip_tmp : null;
 
                                 // A literal RI address takes precedence. RH is resolved by DNS
                                 // only when RI is empty or not an address, and the first returned
                                 // address is used. A name that does not resolve leaves ra null, so
                                 // only this rule is reported.
-                                if (ra == null && md.Success && !string.IsNullOrEmpty(md.Groups[1].Value))
+                                if (ra == null && rhMatch.Success && !string.IsNullOrEmpty(rhMatch.Groups[1].Value))
                                 {
                                     // IPアドレスが取得できなかった場合はドメイン名を参照する
                                     try
                                     {
-                                        IPAddress[] ras = Dns.GetHostAddresses(md.Groups[1].Value);
+                                        IPAddress[] ras = Dns.GetHostAddresses(rhMatch.Groups[1].Value);
                                         ra = ras.Length > 0 ? ras[0] : null;
                                     }
                                     catch
@@ -279,12 +277,12 @@ namespace Fenrotec.OverSsl
                                 else
                                 {
                                     // [2010/04/29]RHが空であればRIを使う。両方空であればエラー。
-                                    string rdomain = md.Success ? md.Groups[1].Value : null;
+                                    string rdomain = rhMatch.Success ? rhMatch.Groups[1].Value : null;
                                     // This name is used for SSL authentication. RH is preferred,
                                     // and RI is the fallback when RH is empty, so an IP-only rule
                                     // authenticates against the address text.
-                                    rdomain = string.IsNullOrEmpty(rdomain) && me.Success
-                                        ? me.Groups[1].Value : rdomain;
+                                    rdomain = string.IsNullOrEmpty(rdomain) && riMatch.Success
+                                        ? riMatch.Groups[1].Value : rdomain;
 
                                     if (string.IsNullOrEmpty(rdomain))
                                     {
@@ -296,29 +294,29 @@ namespace Fenrotec.OverSsl
                                     else
                                     {
                                         // [2010/04/29]sslパース(リモートサーバへのSSL接続フラグ）
-                                        bool rsf = mh.Success ? mh.Groups[1].Value == "on" : false;
+                                        bool ssl = rsMatch.Success ? rsMatch.Groups[1].Value == "on" : false;
 
                                         int temp = 0;
 
                                         // [2010/04/08]LPパース(ポート番号）
-                                        int lp = mc.Success && int.TryParse(mc.Groups[1].Value, out temp)
+                                        int lp = lpMatch.Success && int.TryParse(lpMatch.Groups[1].Value, out temp)
                                             ? temp : -1;
 
                                         // [2010/04/08]RPパース(ポート番号）
-                                        int rp = mg.Success && int.TryParse(mg.Groups[1].Value, out temp)
+                                        int rp = rpMatch.Success && int.TryParse(rpMatch.Groups[1].Value, out temp)
                                             ? temp : -1;
 
                                         // TryParse rejects values above int range, which then
                                         // become -1. For example, LP=70000 parses but fails this
                                         // range check.
-                                        if (lp < 0 || lp > 65535)
+                                        if (lp < 0 || lp > IPEndPoint.MaxPort)
                                         {
                                             error += string.Format(
                                                 "\"{0}\" はローカルポート番号に誤りがあります。{1}",
                                                 setting,
                                                 Environment.NewLine);
                                         }
-                                        else if (rp < 0 || rp > 65535)
+                                        else if (rp < 0 || rp > IPEndPoint.MaxPort)
                                         {
                                             error += string.Format(
                                                 "\"{0}\" はリモートポート番号に誤りがあります。{1}",
@@ -333,7 +331,7 @@ namespace Fenrotec.OverSsl
                                             try
                                             {
                                                 // リモートSSL時はrdomain=hostname=SSL設定となる
-                                                PortConnectData pcd = new PortConnectData(la, lp, ra, rp, rsf ? rdomain : null, setting);
+                                                PortConnectData pcd = new PortConnectData(la, lp, ra, rp, ssl ? rdomain : null, setting);
 
                                                 PortRedirector pr = new PortRedirector(pcd);
                                                 pr.GetMessage += new EventHandler<PortRedirector.MessageEventArgs>(this.pr_GetMessage);

@@ -33,12 +33,12 @@ namespace Fenrotec.OverSsl
                 throw new ArgumentNullException("remoteAddr");
             }
 
-            if (localPort > 65535 || localPort < 0)
+            if (localPort > IPEndPoint.MaxPort || localPort < 0)
             {
                 throw new ArgumentOutOfRangeException("localPort");
             }
 
-            if (remotePort > 65535 || remotePort < 0)
+            if (remotePort > IPEndPoint.MaxPort || remotePort < 0)
             {
                 throw new ArgumentOutOfRangeException("remotePort");
             }

@@ -110,31 +110,24 @@ namespace Fenrotec.OverSsl
 
         private static TcpClient DoEndAcceptTcpClient(IAsyncResult ar)
         {
+            PortRedirector myRedir = (PortRedirector)ar.AsyncState;
+            TcpClient srcClient = myRedir.Listener.EndAcceptTcpClient(ar);
+
             try
             {
-                PortRedirector myRedir = (PortRedirector)ar.AsyncState;
-                TcpClient srcClient = myRedir.Listener.EndAcceptTcpClient(ar);
-
-                try
-                {
-                    // The next accept is posted before this connection is served, so new clients
-                    // are accepted while earlier ones are still being forwarded.
-                    myRedir.DoBeginAcceptTcpClient(); // 次を受け付け
-                }
-                catch
-                {
-                    // Disposes the accepted client before rethrowing, so its socket is not left
-                    // open.
-                    using (srcClient) { }; // ディスポ解放
-                    throw;
-                }
-
-                return srcClient;
+                // The next accept is posted before this connection is served, so new clients
+                // are accepted while earlier ones are still being forwarded.
+                myRedir.DoBeginAcceptTcpClient(); // 次を受け付け
             }
             catch
             {
+                // Disposes the accepted client before rethrowing, so its socket is not left
+                // open.
+                using (srcClient) { }; // ディスポ解放
                 throw;
             }
+
+            return srcClient;
         }
 
         private static TcpClient CreateTcpClient(IPAddress addr, int port)
@@ -185,12 +178,12 @@ namespace Fenrotec.OverSsl
                             // SSLが必要であれば
                             if (myRedir.PortConnection.Ssl)
                             {
-                                SslStream srm = new SslStream(streamB, false);
+                                SslStream sslStream = new SslStream(streamB, false);
                                 // The certificate is validated against RemoteHostName with the
                                 // default rules. A failed handshake throws, and the outer catch
                                 // logs it with the exception text.
-                                srm.AuthenticateAsClient(myRedir.PortConnection.RemoteHostName);
-                                streamB = srm;
+                                sslStream.AuthenticateAsClient(myRedir.PortConnection.RemoteHostName);
+                                streamB = sslStream;
 
                                 myRedir.EventMessage("SslStream Created");
                             }
@@ -199,8 +192,8 @@ namespace Fenrotec.OverSsl
                             {
                                 // Each direction pumps on its own and signals its own event at
                                 // EOF or an error.
-                                AsyncReadWriteData ardata1 = new AsyncReadWriteData(streamA, streamB, autoEvent);
-                                AsyncReadWriteData ardata2 = new AsyncReadWriteData(streamB, streamA, autoEvent2);
+                                AsyncReadWriteData aToB = new AsyncReadWriteData(streamA, streamB, autoEvent);
+                                AsyncReadWriteData bToA = new AsyncReadWriteData(streamB, streamA, autoEvent2);
 
                                 myRedir.EventMessage("AsyncReadWriteData Created");
 
@@ -315,11 +308,11 @@ namespace Fenrotec.OverSsl
             {
                 // A read of 0 means the peer closed its side. Any positive count is written in
                 // full before the next read is posted.
-                int when = myData.readStream.EndRead(ar);
+                int length = myData.readStream.EndRead(ar);
 
-                if (when > 0)
+                if (length > 0)
                 {
-                    myData.writeStream.Write(myData.buffer, 0, when);
+                    myData.writeStream.Write(myData.buffer, 0, length);
                     myData.DoBeginRead();
                 }
                 else
