@@ -147,8 +147,8 @@ namespace Fenrotec.OverSslClient
 
             foreach (string key in ConfigurationManager.AppSettings.Keys)
             {
-                string p = ConfigurationManager.AppSettings.Get(key);
-                Match m = Regex.Match(p, @"^(.)([-\.\w]*),([-\.\w]+):(\d+),([-\.\w]+):(\d+),(.)$");
+                string setting = ConfigurationManager.AppSettings.Get(key);
+                Match m = Regex.Match(setting, @"^(.)([-\.\w]*),([-\.\w]+):(\d+),([-\.\w]+):(\d+),(.)$");
                 if (m.Success && m.Groups[1].Value == "+")
                 {
                     string fhost = m.Groups[3].Value;

@@ -27,41 +27,13 @@ namespace Fenrotec.OverSslClient
             }
         }
 
-        private EventHandler<MessageEventArgs> getmessage;
-
-        internal event EventHandler<MessageEventArgs> GetMessage
-        {
-            // Retries the CompareExchange until no other thread has replaced the delegate between
-            // the read and the swap.
-            add
-            {
-                EventHandler<MessageEventArgs> handler = this.getmessage;
-                EventHandler<MessageEventArgs> h2;
-                do
-                {
-                    h2 = handler;
-                    handler = Interlocked.CompareExchange(ref this.getmessage, h2 + value, h2);
-                }
-                while (handler != h2);
-            }
-            remove
-            {
-                EventHandler<MessageEventArgs> handler = this.getmessage;
-                EventHandler<MessageEventArgs> h2;
-                do
-                {
-                    h2 = handler;
-                    handler = Interlocked.CompareExchange(ref this.getmessage, h2 - value, h2);
-                }
-                while (handler != h2);
-            }
-        }
+        internal event EventHandler<MessageEventArgs> GetMessage;
 
         private void EventMessage(string message)
         {
             // Reads the field once, so a concurrent remove cannot null it between the check and
             // the call.
-            EventHandler<MessageEventArgs> handler = this.getmessage;
+            EventHandler<MessageEventArgs> handler = this.GetMessage;
             if (handler != null)
             {
                 MessageEventArgs e = new MessageEventArgs(message);
@@ -125,19 +97,19 @@ namespace Fenrotec.OverSslClient
                             tcpClient.NoDelay = true;
                             targetTcpClient.NoDelay = true;
 
-                            Stream localStream = targetTcpClient.GetStream();
-                            Stream remoteStream = tcpClient.GetStream();
+                            Stream targetStream = targetTcpClient.GetStream();
+                            Stream clientStream = tcpClient.GetStream();
                             instance.EventMessage("Stream Created");
 
                             if (instance.PortConnection.Ssl)
                             {
                                 // false means closing sslStream also closes the network stream
                                 // beneath it.
-                                SslStream sslStream = new SslStream(localStream, false);
+                                SslStream sslStream = new SslStream(targetStream, false);
                                 // The target host name is checked against the server certificate.
                                 // A mismatch or an invalid chain throws and drops the connection.
                                 sslStream.AuthenticateAsClient(instance.PortConnection.TargetPort.HostName);
-                                localStream = sslStream;
+                                targetStream = sslStream;
                                 instance.EventMessage("SslStream Created");
                             }
 
@@ -146,8 +118,8 @@ namespace Fenrotec.OverSslClient
                             // and the other direction runs to its own end.
                             using (AutoResetEvent autoEvent = new AutoResetEvent(false), autoEvent2 = new AutoResetEvent(false))
                             {
-                                AsyncReadWriteData r2l = new AsyncReadWriteData(remoteStream, localStream, autoEvent);
-                                AsyncReadWriteData l2r = new AsyncReadWriteData(localStream, remoteStream, autoEvent2);
+                                AsyncReadWriteData clientToTarget = new AsyncReadWriteData(clientStream, targetStream, autoEvent);
+                                AsyncReadWriteData targetToClient = new AsyncReadWriteData(targetStream, clientStream, autoEvent2);
 
                                 instance.EventMessage("AsyncReadWriteData Created");
                                 int ended = WaitHandle.WaitAny(new WaitHandle[] { autoEvent, autoEvent2 });
@@ -160,10 +132,10 @@ namespace Fenrotec.OverSslClient
                                 Thread.Sleep(1000);
                             }
 
-                            try { localStream.Close(); }
+                            try { targetStream.Close(); }
                             catch { }
 
-                            try { remoteStream.Close(); }
+                            try { clientStream.Close(); }
                             catch { }
                         }
                     }
