@@ -53,8 +53,6 @@ namespace Fenrotec.OverSsl {
 			char key = e.KeyChar;
 			//制御文字の場合は何もしない
 			if(char.IsControl(key)) return;
-			//テキスト編集処理
-			int i = SelectionStart;
 			//処理結果
 			CustomTextBoxTextChangingEventArgs ea = new CustomTextBoxTextChangingEventArgs(key.ToString());
 			OnTextChanging(ea);//文字の変更
@@ -73,8 +71,6 @@ namespace Fenrotec.OverSsl {
 			// With no text on the clipboard, the default paste proceeds unfiltered.
 			if (text_data == null)
 				return;
-			//ペーストの位置を正確に取る
-			int point = SelectionStart;
 			CustomTextBoxTextChangingEventArgs ea = new CustomTextBoxTextChangingEventArgs(text_data.ToString());
 			OnTextChanging(ea);//文字の変更
 			e.Cancel = ea.Cancel;
@@ -105,17 +101,17 @@ namespace Fenrotec.OverSsl {
 			// insertion happens.
 			if(Allows != null && !e.Cancel) {
 				for(int i = 0; i < text.Length; i++) {//クリップボードの文字列をチェック
-					bool step = true;
+					bool unlisted = true;
 					foreach(char a in Allows) {
 						if(text[i] == a) {
-							step = false;
+							unlisted = false;
 							break;
 						}
 					}
 					// When AntiAllows is true, Allows is a blocklist; when false, it is the only
 					// set of characters kept. For example, with AntiAllows true and Allows {','},
 					// pasting "a,b" inserts "ab".
-					if(step == AntiAllows) {
+					if(unlisted == AntiAllows) {
 						allow += text[i];
 					}
 				}

@@ -264,7 +264,7 @@ namespace Fenrotec.OverSsl
 			this.remotePort.SslLabel = "SSL(&L)";
 			this.remotePort.SslVisible = true;
 			this.remotePort.TabIndex = 2;
-			this.remotePort.ValueChanged += new System.EventHandler(this.DatailChanged);
+			this.remotePort.ValueChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// remoteIPAddress
 			// 
@@ -277,7 +277,7 @@ namespace Fenrotec.OverSsl
 			this.remoteIPAddress.Name = "remoteIPAddress";
 			this.remoteIPAddress.Size = new System.Drawing.Size(288, 36);
 			this.remoteIPAddress.TabIndex = 1;
-			this.remoteIPAddress.TextChanged += new System.EventHandler(this.DatailChanged);
+			this.remoteIPAddress.TextChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// remoteHostName
 			// 
@@ -306,7 +306,7 @@ namespace Fenrotec.OverSsl
 			this.remoteHostName.Name = "remoteHostName";
 			this.remoteHostName.Size = new System.Drawing.Size(288, 36);
 			this.remoteHostName.TabIndex = 0;
-			this.remoteHostName.TextChanged += new System.EventHandler(this.DatailChanged);
+			this.remoteHostName.TextChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// groupBox1
 			// 
@@ -337,7 +337,7 @@ namespace Fenrotec.OverSsl
 			this.localPort.SslLabel = "SSL(&S)";
 			this.localPort.SslVisible = false;
 			this.localPort.TabIndex = 1;
-			this.localPort.ValueChanged += new System.EventHandler(this.DatailChanged);
+			this.localPort.ValueChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// localIPAddress
 			// 
@@ -350,7 +350,7 @@ namespace Fenrotec.OverSsl
 			this.localIPAddress.Name = "localIPAddress";
 			this.localIPAddress.Size = new System.Drawing.Size(288, 36);
 			this.localIPAddress.TabIndex = 0;
-			this.localIPAddress.TextChanged += new System.EventHandler(this.DatailChanged);
+			this.localIPAddress.TextChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// enableCheck
 			// 
@@ -363,7 +363,7 @@ namespace Fenrotec.OverSsl
 			this.enableCheck.TabIndex = 1;
 			this.enableCheck.Text = "有効(&Y)";
 			this.enableCheck.UseVisualStyleBackColor = true;
-			this.enableCheck.CheckedChanged += new System.EventHandler(this.DatailChanged);
+			this.enableCheck.CheckedChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// tagName
 			// 
@@ -387,7 +387,7 @@ namespace Fenrotec.OverSsl
 			this.tagName.Name = "tagName";
 			this.tagName.Size = new System.Drawing.Size(294, 36);
 			this.tagName.TabIndex = 0;
-			this.tagName.TextChanged += new System.EventHandler(this.DatailChanged);
+			this.tagName.TextChanged += new System.EventHandler(this.DetailChanged);
 			// 
 			// OverSslClientManagerForm
 			// 
@@ -429,7 +429,7 @@ namespace Fenrotec.OverSsl
 			foreach(string key in ConfigurationManager.AppSettings.AllKeys)
 				listBox.Items.Add(ConfigurationManager.AppSettings[key]);
 		}
-		private void DatailClear()
+		private void DetailClear()
 		{
 			enableCheck.Checked = false;
 			tagName.Text = string.Empty;
@@ -441,33 +441,33 @@ namespace Fenrotec.OverSsl
 			remotePort.PortNumber = 0;
 			remotePort.Ssl = false;
 		}
-		private void DatailChanged(object sender, EventArgs e)
+		private void DetailChanged(object sender, EventArgs e)
 		{
 			// While the list has focus, its selection handler is filling the fields. Returning
 			// here stops those programmatic edits from rewriting the entry being loaded.
 			if(listBox.Focused)
 				return;
-			int s = listBox.SelectedIndex;
+			int i = listBox.SelectedIndex;
 			// Editing the fields with nothing selected creates a new empty entry and selects it,
 			// so the edit has somewhere to go.
-			if(s < 0)
+			if(i < 0)
 			{
-				s = listBox.Items.Add(string.Empty);
-				listBox.SelectedIndex = s;
+				i = listBox.Items.Add(string.Empty);
+				listBox.SelectedIndex = i;
 			}
-			string e1 = "{0}{1}, LI={2}, LM={3}, LP={4}, RH={5}, RI={6}, RM={7}, RP={8}, RS={9}";
-			string v1 = string.Format(e1, 
+			string format = "{0}{1}, LI={2}, LM={3}, LP={4}, RH={5}, RI={6}, RM={7}, RP={8}, RS={9}";
+			string entry = string.Format(format, 
 				enableCheck.Checked ? "+" : "-", 
 				tagName.Text, 
 				localIPAddress.Text, localIPAddress.IPMode, localPort.PortNumber.ToString(), 
 				remoteHostName.Text, remoteIPAddress.Text, remoteIPAddress.IPMode, remotePort.PortNumber.ToString(), remotePort.Ssl ? "on" : "off"
 				);
-			listBox.Items[s] = v1;
+			listBox.Items[i] = entry;
 		}
 
 		private void listBox_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			// Only user selection loads the fields. Setting SelectedIndex from DatailChanged
+			// Only user selection loads the fields. Setting SelectedIndex from DetailChanged
 			// happens while the list is unfocused, so it is ignored here. This is why
 			// NewMenuItem_Click focuses the list first.
 			if(!listBox.Focused)
@@ -475,36 +475,36 @@ namespace Fenrotec.OverSsl
 			int i = listBox.SelectedIndex;
 			if(i < 0)
 				return;
-			string key = listBox.Items[i].ToString();
-			if(string.IsNullOrEmpty(key))
+			string entry = listBox.Items[i].ToString();
+			if(string.IsNullOrEmpty(entry))
 			{
-				DatailClear();
+				DetailClear();
 				return;
 			}
 			// Each value is taken lazily up to the next comma or the end of the line, so a value
 			// containing a comma is cut at that comma. A missing key falls back to a default
 			// below.
-			Match m1 = Regex.Match(key, "^(\\+|\\-)(.*?)(,|$)");
-			Match m2 = Regex.Match(key, "\\sLI=(.*?)(,|$)");
-			Match m3 = Regex.Match(key, "\\sLM=(.*?)(,|$)");
-			Match m4 = Regex.Match(key, "\\sLP=(.*?)(,|$)");
-			Match m5 = Regex.Match(key, "\\sRH=(.*?)(,|$)");
-			Match m6 = Regex.Match(key, "\\sRI=(.*?)(,|$)");
-			Match m7 = Regex.Match(key, "\\sRM=(.*?)(,|$)");
-			Match m8 = Regex.Match(key, "\\sRP=(.*?)(,|$)");
-			Match m9 = Regex.Match(key, "\\sRS=(.*?)(,|$)");
+			Match tagMatch = Regex.Match(entry, "^(\\+|\\-)(.*?)(,|$)");
+			Match liMatch = Regex.Match(entry, "\\sLI=(.*?)(,|$)");
+			Match lmMatch = Regex.Match(entry, "\\sLM=(.*?)(,|$)");
+			Match lpMatch = Regex.Match(entry, "\\sLP=(.*?)(,|$)");
+			Match rhMatch = Regex.Match(entry, "\\sRH=(.*?)(,|$)");
+			Match riMatch = Regex.Match(entry, "\\sRI=(.*?)(,|$)");
+			Match rmMatch = Regex.Match(entry, "\\sRM=(.*?)(,|$)");
+			Match rpMatch = Regex.Match(entry, "\\sRP=(.*?)(,|$)");
+			Match rsMatch = Regex.Match(entry, "\\sRS=(.*?)(,|$)");
 			decimal dec = decimal.Zero;
-			enableCheck.Checked = m1.Success ? m1.Groups[1].Value == "+" : false;
-			tagName.Text = m1.Success ? m1.Groups[2].Value : string.Empty;
-			localIPAddress.IPMode = m3.Success ? m3.Groups[1].Value : "v4";
-			localIPAddress.Text = m2.Success ? m2.Groups[1].Value : string.Empty;
-			// A missing or unparseable port becomes 0, the same value DatailClear uses.
-			localPort.PortNumber = m4.Success ? decimal.TryParse(m4.Groups[1].Value, out dec) ? dec : decimal.Zero : decimal.Zero;
-			remoteHostName.Text = m5.Success ? m5.Groups[1].Value : string.Empty;
-			remoteIPAddress.IPMode = m7.Success ? m7.Groups[1].Value : "v4";
-			remoteIPAddress.Text = m6.Success ? m6.Groups[1].Value : string.Empty;
-			remotePort.PortNumber = m8.Success ? decimal.TryParse(m8.Groups[1].Value, out dec) ? dec : decimal.Zero : decimal.Zero;
-			remotePort.Ssl = m9.Success ? m9.Groups[1].Value == "on" : false;
+			enableCheck.Checked = tagMatch.Success ? tagMatch.Groups[1].Value == "+" : false;
+			tagName.Text = tagMatch.Success ? tagMatch.Groups[2].Value : string.Empty;
+			localIPAddress.IPMode = lmMatch.Success ? lmMatch.Groups[1].Value : "v4";
+			localIPAddress.Text = liMatch.Success ? liMatch.Groups[1].Value : string.Empty;
+			// A missing or unparseable port becomes 0, the same value DetailClear uses.
+			localPort.PortNumber = lpMatch.Success ? decimal.TryParse(lpMatch.Groups[1].Value, out dec) ? dec : decimal.Zero : decimal.Zero;
+			remoteHostName.Text = rhMatch.Success ? rhMatch.Groups[1].Value : string.Empty;
+			remoteIPAddress.IPMode = rmMatch.Success ? rmMatch.Groups[1].Value : "v4";
+			remoteIPAddress.Text = riMatch.Success ? riMatch.Groups[1].Value : string.Empty;
+			remotePort.PortNumber = rpMatch.Success ? decimal.TryParse(rpMatch.Groups[1].Value, out dec) ? dec : decimal.Zero : decimal.Zero;
+			remotePort.Ssl = rsMatch.Success ? rsMatch.Groups[1].Value == "on" : false;
 		}
 
 		private void ServiceMenuItem_DropDownOpening(object sender, EventArgs e)
@@ -544,7 +544,7 @@ namespace Fenrotec.OverSsl
 			if(i >= 0)
 			{
 				listBox.Items.RemoveAt(i);
-				DatailClear();
+				DetailClear();
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Windows.Forms;
 
 namespace Fenrotec.OverSsl {
@@ -16,7 +17,7 @@ namespace Fenrotec.OverSsl {
 		public PortInput() {
 			label.Dock = DockStyle.Top;
 			label.AutoSize = true;
-			number.Maximum = 65535;
+			number.Maximum = IPEndPoint.MaxPort;
 			number.Dock = DockStyle.Fill;
 			sslCheck.Dock = DockStyle.Right;
 			sslCheck.AutoSize = true;
