@@ -42,12 +42,11 @@ namespace Fenrotec.OverSslClient
             {
                 throw new ArgumentNullException("nameandport");
             }
-            string hostportpair = nameandport;
             // Empty pieces are skipped. The first non-empty piece becomes the host, the first
             // later piece that parses as an integer becomes the port, and the rest are ignored.
             // For example "example.com:443" gives example.com and 443, and "a:x:80" gives a and
             // 80.
-            string[] hostandport = hostportpair.Split(':');
+            string[] hostandport = nameandport.Split(':');
             foreach (string str in hostandport)
             {
                 if (!String.IsNullOrEmpty(str))
