@@ -42,6 +42,8 @@ namespace Fenrotec.Tests
                 // Commit starts the service under mono-service, where its OnStart refuses today.
                 installer.Commit(new Hashtable());
                 Assert.NotNull(log.Wait("期限切れです。"));
+                // The refused mono-service removes its lock file after the log entry; the fake writes its own after that.
+                Assert.True(Net.Until(() => !File.Exists("/tmp/" + exe + ".lock")));
 
                 Process running = registration.FakeRunning();
                 installer.Uninstall(new Hashtable());
